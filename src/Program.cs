@@ -10,21 +10,22 @@ namespace G750s
         {
             // Both services are stopped before the profiles are replaced, and restarted only
             // after, so neither runs while the .icm files are swapped.
-            KillProcess("ACMON");
-            KillProcess("ColorUService");
-            UpdateICM();
+            bool stopped = KillProcess("ACMON");
+            stopped &= KillProcess("ColorUService");
+            bool updated = stopped && UpdateICM();
 
             String filepath = String.Format("{0}\\ASUS\\Splendid\\{1}", ProgramFilesx86(), COLOR_U_FILE_NAME);
             StartProcess(filepath);
             filepath = String.Format("{0}\\ASUS\\Splendid\\{1}", ProgramFilesx86(), ACMON_FILE_NAME);
             StartProcess(filepath);
-            Console.WriteLine("ASUS G750 patch install completed, press any key to return.");
+            Console.WriteLine(updated ? "ASUS G750 patch install completed, press any key to return." : "ASUS G750 patch install failed, press any key to return.");
             Console.ReadKey(true);
         }
 
         private static bool KillProcess(String processName)
         {
             // No matching process yields an empty array and a true result.
+            bool killed = true;
             Process[] existProcess = Process.GetProcessesByName(processName);
             foreach (Process p in existProcess)
             {
@@ -39,17 +40,17 @@ namespace G750s
                 catch (System.ComponentModel.Win32Exception e)
                 {
                     DebugMessage(String.Format("KillSplendidProcesses failed: {0}", e));
-                    // Stops at the first process that cannot be killed; later instances are left
-                    // running.
-                    return false;
+                    // A process that cannot be killed fails the result; later instances are still
+                    // killed.
+                    killed = false;
                 }
                 catch (InvalidOperationException e)
                 {
                     DebugMessage(String.Format("KillSplendidProcesses failed: {0}", e));
-                    return false;
+                    killed = false;
                 }
             }
-            return true;
+            return killed;
         }
         private static String ICM_FILE_NAME_1 = "G750JH_10DE_AF0D1720.icm";
         private static String ICM_FILE_NAME_2 = "G750JW_10DE_AF0D1720.icm";
@@ -68,6 +69,12 @@ namespace G750s
                 String filepath1 = String.Format("{0}\\ASUS\\Splendid\\icm\\{1}", ProgramFilesx86(), ICM_FILE_NAME_1);
                 String filepath2 = String.Format("{0}\\ASUS\\Splendid\\icm\\{1}", ProgramFilesx86(), ICM_FILE_NAME_2);
 
+                // The bundled copies are checked first, so the installed ones are not deleted when
+                // they are missing.
+                if (!System.IO.File.Exists(System.IO.Path.GetFullPath("icm\\" + ICM_FILE_NAME_1)) || !System.IO.File.Exists(System.IO.Path.GetFullPath("icm\\" + ICM_FILE_NAME_2)))
+                {
+                    throw new System.IO.FileNotFoundException(String.Format("Bundled icm files not found in {0}", System.IO.Path.GetFullPath("icm")));
+                }
                 // Existing copies are deleted first because File.Copy without overwrite throws if
                 // the target exists.
                 if(System.IO.File.Exists(filepath1))
@@ -99,7 +106,7 @@ namespace G750s
             }
             catch (Exception e)
             {
-                DebugMessage(String.Format("UpdateICM failed: {0}", e));
+                Console.WriteLine(String.Format("UpdateICM failed: {0}", e.Message));
                 return false;
             }
 

@@ -65,17 +65,19 @@ public class PatchTests : IDisposable
     }
 
     [Fact]
-    public void StartsServicesWhenBundledProfilesAreMissing()
+    public void KeepsProfilesAndReportsFailureWhenBundledProfilesAreMissing()
     {
-        // The working directory has no icm folder, so UpdateICM fails after deleting the old files.
+        // The working directory has no icm folder, so UpdateICM fails before deleting the old files.
         foreach (string profile in Profiles)
             File.WriteAllText(IcmPath(profile), "old profile");
 
         (int exitCode, string output) = RunPatch(programFiles);
 
         Assert.Equal(0, exitCode);
-        Assert.Contains(Completed, output);
-        Assert.All(Profiles, profile => Assert.False(File.Exists(IcmPath(profile))));
+        Assert.DoesNotContain(Completed, output);
+        Assert.Contains("UpdateICM failed: Bundled icm files not found", output);
+        Assert.Contains("ASUS G750 patch install failed, press any key to return.", output);
+        Assert.All(Profiles, profile => Assert.Equal("old profile", File.ReadAllText(IcmPath(profile))));
         Assert.Equal(Services, RunningServiceNames());
     }
 
